@@ -1,0 +1,539 @@
+namespace PeldeDex {
+    using System;
+    using System.ComponentModel;
+    using System.Drawing;
+    using System.Windows.Forms;
+    using System.Windows.Forms.DataVisualization.Charting;
+    using Model;
+    using NativeExceptions;
+
+    public partial class MainForm : Form
+    {
+        private string deviceName;
+
+        private ValueType cancelRequested;
+
+        private bool chartShown;
+
+        private int stepIndex;
+
+        private int stepCount;
+
+        private SerialCalibrator calibrator;
+
+        private Label label1;
+
+        private Button buttonCalibrate;
+
+        private GroupBox groupBox1;
+
+        private Label labelStatus;
+
+        private Label label3;
+
+        private Chart chartLut;
+
+        private Label labelDeviceName;
+
+        private Timer timer1;
+
+        private GroupBox groupBox2;
+
+        private Button buttonCancel;
+
+        private Button buttonResetDevice;
+
+        private Button buttonNextPrev;
+
+        private DataGridView dataGridView1;
+
+        private Label labelGreyScale;
+
+        private Button buttonDetect;
+
+        private GroupBox groupBox3;
+
+        private ComboBox colourTempComboBox;
+
+        private ComboBox brightnessComboBox;
+
+        private Label label4;
+
+        private Label label2;
+
+        private DataGridViewTextBoxColumn colorTemp;
+
+        private DataGridViewTextBoxColumn dE;
+
+        private RadioButton device2Radio;
+
+        private RadioButton device1Radio;
+
+        private IContainer components;
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                try
+                {
+                    this.DisposeManaged();
+                }
+                finally
+                {
+                    // Sits in finally so the base form is still disposed if Disconnect or a
+                    // component's Dispose throws.
+                    base.Dispose(true);
+                }
+            }
+            else
+            {
+                base.Dispose(false);
+            }
+        }
+
+        private void DisposeManaged()
+        {
+            // The calibrator is disconnected before the components container, including timer1, is
+            // disposed.
+            this.calibrator.Disconnect();
+            if (this.components != null)
+            {
+                IDisposable disposable = this.components;
+                if (disposable != null)
+                {
+                    disposable.Dispose();
+                }
+            }
+        }
+
+        /// <summary>
+        /// Layout is suspended and the chart and grid are put in init mode first, so every property
+        /// set below lands in one pass. They are resumed in the same order at the end.
+        /// </summary>
+        private void InitializeComponent()
+        {
+            ChartArea chartArea1 = null;
+            DataGridViewCellStyle rowHeadersStyle;
+            DataGridViewCellStyle dEColumnStyle;
+            DataGridViewCellStyle columnHeadersStyle;
+            DataGridViewCellStyle defaultCellStyle;
+            DataGridViewCellStyle colorTempColumnStyle;
+            Series redSeries;
+            Series greenSeries;
+            Series blueSeries;
+            Title lutTitle;
+            object[] colourTempItems;
+            object[] brightnessItems;
+            Legend legend1 = null;
+            redSeries = null;
+            greenSeries = null;
+            blueSeries = null;
+            lutTitle = null;
+            columnHeadersStyle = null;
+            defaultCellStyle = null;
+            rowHeadersStyle = null;
+            colorTempColumnStyle = null;
+            dEColumnStyle = null;
+            ComponentResourceManager resources = null;
+            brightnessItems = null;
+            colourTempItems = null;
+            this.components = new Container();
+            chartArea1 = new ChartArea();
+            legend1 = new Legend();
+            redSeries = new Series();
+            greenSeries = new Series();
+            blueSeries = new Series();
+            lutTitle = new Title();
+            columnHeadersStyle = new DataGridViewCellStyle();
+            defaultCellStyle = new DataGridViewCellStyle();
+            rowHeadersStyle = new DataGridViewCellStyle();
+            colorTempColumnStyle = new DataGridViewCellStyle();
+            dEColumnStyle = new DataGridViewCellStyle();
+            resources = new ComponentResourceManager(typeof(MainForm));
+            this.label1 = new Label();
+            this.buttonCalibrate = new Button();
+            this.groupBox1 = new GroupBox();
+            this.device2Radio = new RadioButton();
+            this.device1Radio = new RadioButton();
+            this.buttonDetect = new Button();
+            this.buttonResetDevice = new Button();
+            this.labelDeviceName = new Label();
+            this.buttonCancel = new Button();
+            this.label3 = new Label();
+            this.labelStatus = new Label();
+            this.chartLut = new Chart();
+            this.timer1 = new Timer(this.components);
+            this.groupBox2 = new GroupBox();
+            this.labelGreyScale = new Label();
+            this.dataGridView1 = new DataGridView();
+            this.colorTemp = new DataGridViewTextBoxColumn();
+            this.dE = new DataGridViewTextBoxColumn();
+            this.buttonNextPrev = new Button();
+            this.groupBox3 = new GroupBox();
+            this.colourTempComboBox = new ComboBox();
+            this.brightnessComboBox = new ComboBox();
+            this.label4 = new Label();
+            this.label2 = new Label();
+            this.groupBox1.SuspendLayout();
+            ((ISupportInitialize)this.chartLut).BeginInit();
+            this.groupBox2.SuspendLayout();
+            ((ISupportInitialize)this.dataGridView1).BeginInit();
+            this.groupBox3.SuspendLayout();
+            base.SuspendLayout();
+            this.label1.AutoSize = true;
+            this.label1.ForeColor = SystemColors.ActiveCaptionText;
+            this.label1.Location = new Point(0x12, 0x1c);
+            this.label1.Name = "label1";
+            this.label1.Size = new Size(0x26, 13);
+            this.label1.TabIndex = 0;
+            this.label1.Text = "Name:";
+            this.buttonCalibrate.BackgroundImageLayout = ImageLayout.None;
+            this.buttonCalibrate.Enabled = false;
+            this.buttonCalibrate.ForeColor = Color.Black;
+            this.buttonCalibrate.Location = new Point(0x7f, 0x4e);
+            this.buttonCalibrate.Name = "Calibrate";
+            this.buttonCalibrate.Size = new Size(86, 0x1a);
+            this.buttonCalibrate.TabIndex = 1;
+            this.buttonCalibrate.Text = "Calibrate";
+            this.buttonCalibrate.UseVisualStyleBackColor = true;
+            this.buttonCalibrate.Click += new EventHandler(this.buttonCalibrate_Click);
+            this.groupBox1.Controls.Add(this.device2Radio);
+            this.groupBox1.Controls.Add(this.device1Radio);
+            this.groupBox1.Controls.Add(this.buttonDetect);
+            this.groupBox1.Controls.Add(this.buttonResetDevice);
+            this.groupBox1.Controls.Add(this.labelDeviceName);
+            this.groupBox1.Controls.Add(this.buttonCancel);
+            this.groupBox1.Controls.Add(this.label1);
+            this.groupBox1.Controls.Add(this.label3);
+            this.groupBox1.Controls.Add(this.buttonCalibrate);
+            this.groupBox1.Controls.Add(this.labelStatus);
+            this.groupBox1.ForeColor = SystemColors.ActiveCaptionText;
+            this.groupBox1.Location = new Point(0x11, 0x91);
+            this.groupBox1.Name = "groupBox1";
+            this.groupBox1.Size = new Size(0x1a0, 0x76);
+            this.groupBox1.TabIndex = 2;
+            this.groupBox1.TabStop = false;
+            this.groupBox1.Text = "Galdavio Device";
+            this.device2Radio.AutoSize = true;
+            this.device2Radio.Location = new Point(0xe9, 0x1a);
+            this.device2Radio.Name = "device2Radio";
+            this.device2Radio.Size = new Size(0x55, 0x11);
+            this.device2Radio.TabIndex = 14;
+            this.device2Radio.TabStop = true;
+            this.device2Radio.Text = "radioButton2";
+            this.device2Radio.UseVisualStyleBackColor = true;
+            this.device1Radio.AutoSize = true;
+            this.device1Radio.Location = new Point(0x44, 0x1a);
+            this.device1Radio.Name = "device1Radio";
+            this.device1Radio.Size = new Size(0x55, 0x11);
+            this.device1Radio.TabIndex = 13;
+            this.device1Radio.TabStop = true;
+            this.device1Radio.Text = "radioButton1";
+            this.device1Radio.UseVisualStyleBackColor = true;
+            this.buttonDetect.Location = new Point(0x15, 0x4d);
+            this.buttonDetect.Name = "buttonDetect";
+            this.buttonDetect.Size = new Size(86, 0x1b);
+            this.buttonDetect.TabIndex = 12;
+            this.buttonDetect.Text = "Detect";
+            this.buttonDetect.UseVisualStyleBackColor = true;
+            this.buttonDetect.Click += new EventHandler(this.buttonDetect_Click);
+            this.buttonResetDevice.BackgroundImageLayout = ImageLayout.None;
+            this.buttonResetDevice.Enabled = false;
+            this.buttonResetDevice.ForeColor = Color.Black;
+            this.buttonResetDevice.Location = new Point(0xe9, 0x4d);
+            this.buttonResetDevice.Name = "buttonResetDevice";
+            this.buttonResetDevice.Size = new Size(86, 0x1b);
+            this.buttonResetDevice.TabIndex = 11;
+            this.buttonResetDevice.Text = "Reset Device";
+            this.buttonResetDevice.UseVisualStyleBackColor = true;
+            this.buttonResetDevice.Click += new EventHandler(this.buttonResetDevice_Click);
+            this.labelDeviceName.AutoSize = true;
+            this.labelDeviceName.Location = new Point(0x41, 0x1c);
+            this.labelDeviceName.Name = "labelDeviceName";
+            this.labelDeviceName.Size = new Size(0x3f, 13);
+            this.labelDeviceName.TabIndex = 1;
+            this.labelDeviceName.Text = "None found";
+            this.buttonCancel.BackgroundImageLayout = ImageLayout.None;
+            this.buttonCancel.Enabled = false;
+            this.buttonCancel.FlatStyle = FlatStyle.System;
+            this.buttonCancel.ForeColor = Color.Black;
+            this.buttonCancel.Location = new Point(0x7f, 0x4d);
+            this.buttonCancel.Name = "buttonCancel";
+            this.buttonCancel.Size = new Size(86, 0x1a);
+            this.buttonCancel.TabIndex = 10;
+            this.buttonCancel.Text = "Cancel";
+            this.buttonCancel.UseVisualStyleBackColor = true;
+            this.buttonCancel.Visible = false;
+            this.buttonCancel.Click += new EventHandler(this.buttonCancel_Click);
+            this.label3.AutoSize = true;
+            this.label3.ForeColor = SystemColors.ActiveCaptionText;
+            this.label3.Location = new Point(0x13, 0x33);
+            this.label3.Name = "label3";
+            this.label3.Size = new Size(40, 13);
+            this.label3.TabIndex = 1;
+            this.label3.Text = "Status:";
+            this.labelStatus.AutoSize = true;
+            this.labelStatus.ForeColor = Color.Blue;
+            this.labelStatus.Location = new Point(0x41, 0x33);
+            this.labelStatus.Name = "labelStatus";
+            this.labelStatus.Size = new Size(0x18, 13);
+            this.labelStatus.TabIndex = 7;
+            this.labelStatus.Text = "Idle";
+            this.chartLut.BackColor = SystemColors.Control;
+            this.chartLut.BackImageTransparentColor = Color.Transparent;
+            chartArea1.AxisX.Interval = 50d;
+            chartArea1.AxisX.LineColor = Color.White;
+            chartArea1.AxisX.MajorGrid.LineColor = Color.Gray;
+            chartArea1.AxisX.Maximum = 255d;
+            chartArea1.AxisX.Minimum = 0d;
+            chartArea1.AxisX.Title = "Input";
+            chartArea1.AxisY.Interval = 50d;
+            chartArea1.AxisY.MajorGrid.LineColor = Color.Gray;
+            chartArea1.AxisY.Maximum = 260d;
+            chartArea1.AxisY.Minimum = 0d;
+            chartArea1.AxisY.Title = "Output";
+            chartArea1.BackColor = Color.Black;
+            chartArea1.BackSecondaryColor = Color.White;
+            chartArea1.BorderColor = Color.White;
+            chartArea1.BorderDashStyle = ChartDashStyle.Solid;
+            chartArea1.CursorX.LineColor = Color.LawnGreen;
+            chartArea1.Name = "ChartArea1";
+            this.chartLut.ChartAreas.Add(chartArea1);
+            this.chartLut.Enabled = false;
+            legend1.Enabled = false;
+            legend1.Name = "Legend1";
+            this.chartLut.Legends.Add(legend1);
+            this.chartLut.Location = new Point(0x15, 0x13);
+            this.chartLut.Name = "chartLut";
+            redSeries.ChartArea = "ChartArea1";
+            redSeries.ChartType = SeriesChartType.FastLine;
+            redSeries.LabelForeColor = Color.White;
+            redSeries.Legend = "Legend1";
+            redSeries.Name = "Red";
+            greenSeries.ChartArea = "ChartArea1";
+            greenSeries.ChartType = SeriesChartType.FastLine;
+            greenSeries.Legend = "Legend1";
+            greenSeries.Name = "Green";
+            blueSeries.ChartArea = "ChartArea1";
+            blueSeries.ChartType = SeriesChartType.FastLine;
+            blueSeries.Legend = "Legend1";
+            blueSeries.Name = "Blue";
+            this.chartLut.Series.Add(redSeries);
+            this.chartLut.Series.Add(greenSeries);
+            this.chartLut.Series.Add(blueSeries);
+            this.chartLut.Size = new Size(0x177, 0xfe);
+            this.chartLut.TabIndex = 8;
+            this.chartLut.Text = "chart1";
+            lutTitle.Font = new Font("Microsoft Sans Serif", 9.75f, FontStyle.Regular, GraphicsUnit.Point, 0);
+            lutTitle.Name = "Display LUT";
+            lutTitle.Text = "Display LUT";
+            this.chartLut.Titles.Add(lutTitle);
+            this.groupBox2.Controls.Add(this.labelGreyScale);
+            this.groupBox2.Controls.Add(this.dataGridView1);
+            this.groupBox2.Controls.Add(this.buttonNextPrev);
+            this.groupBox2.Controls.Add(this.chartLut);
+            this.groupBox2.ForeColor = SystemColors.ActiveCaptionText;
+            this.groupBox2.Location = new Point(0x11, 0x176);
+            this.groupBox2.Name = "groupBox2";
+            this.groupBox2.Size = new Size(0x1a0, 0x134);
+            this.groupBox2.TabIndex = 9;
+            this.groupBox2.TabStop = false;
+            this.groupBox2.Text = "Calibration Results";
+            this.labelGreyScale.AutoSize = true;
+            this.labelGreyScale.Font = new Font("Microsoft Sans Serif", 9.75f, FontStyle.Regular, GraphicsUnit.Point, 0);
+            this.labelGreyScale.ForeColor = SystemColors.ActiveCaptionText;
+            this.labelGreyScale.Location = new Point(0xae, 0x1b);
+            this.labelGreyScale.Name = "labelGreyScale";
+            this.labelGreyScale.Size = new Size(0x4b, 0x10);
+            this.labelGreyScale.TabIndex = 14;
+            this.labelGreyScale.Text = "Gray Scale";
+            this.labelGreyScale.Visible = false;
+            this.dataGridView1.AllowUserToAddRows = false;
+            this.dataGridView1.AllowUserToDeleteRows = false;
+            this.dataGridView1.AllowUserToResizeColumns = false;
+            this.dataGridView1.AllowUserToResizeRows = false;
+            this.dataGridView1.BackgroundColor = SystemColors.Window;
+            this.dataGridView1.CausesValidation = false;
+            this.dataGridView1.ColumnHeadersBorderStyle = DataGridViewHeaderBorderStyle.Single;
+            columnHeadersStyle.Alignment = DataGridViewContentAlignment.MiddleCenter;
+            columnHeadersStyle.BackColor = SystemColors.Window;
+            columnHeadersStyle.Font = new Font("Microsoft Sans Serif", 8.25f, FontStyle.Regular, GraphicsUnit.Point, 0);
+            columnHeadersStyle.ForeColor = SystemColors.InactiveCaptionText;
+            columnHeadersStyle.SelectionBackColor = SystemColors.Highlight;
+            columnHeadersStyle.SelectionForeColor = SystemColors.HighlightText;
+            columnHeadersStyle.WrapMode = DataGridViewTriState.True;
+            this.dataGridView1.ColumnHeadersDefaultCellStyle = columnHeadersStyle;
+            this.dataGridView1.ColumnHeadersHeightSizeMode = DataGridViewColumnHeadersHeightSizeMode.DisableResizing;
+            this.dataGridView1.Columns.AddRange(new DataGridViewColumn[] { this.colorTemp, this.dE });
+            defaultCellStyle.Alignment = DataGridViewContentAlignment.MiddleLeft;
+            defaultCellStyle.BackColor = SystemColors.Window;
+            defaultCellStyle.Font = new Font("Microsoft Sans Serif", 8.25f, FontStyle.Regular, GraphicsUnit.Point, 0);
+            defaultCellStyle.ForeColor = SystemColors.ActiveCaptionText;
+            defaultCellStyle.SelectionBackColor = SystemColors.Highlight;
+            defaultCellStyle.SelectionForeColor = SystemColors.HighlightText;
+            defaultCellStyle.WrapMode = DataGridViewTriState.False;
+            this.dataGridView1.DefaultCellStyle = defaultCellStyle;
+            this.dataGridView1.GridColor = Color.LightGray;
+            this.dataGridView1.Location = new Point(0x24, 0x34);
+            this.dataGridView1.Name = "dataGridView1";
+            this.dataGridView1.ReadOnly = true;
+            this.dataGridView1.RowHeadersBorderStyle = DataGridViewHeaderBorderStyle.Single;
+            rowHeadersStyle.Alignment = DataGridViewContentAlignment.MiddleLeft;
+            rowHeadersStyle.BackColor = SystemColors.Window;
+            rowHeadersStyle.Font = new Font("Microsoft Sans Serif", 8.25f, FontStyle.Regular, GraphicsUnit.Point, 0);
+            rowHeadersStyle.ForeColor = SystemColors.ActiveCaptionText;
+            rowHeadersStyle.SelectionBackColor = SystemColors.Highlight;
+            rowHeadersStyle.SelectionForeColor = SystemColors.ActiveCaptionText;
+            rowHeadersStyle.WrapMode = DataGridViewTriState.True;
+            this.dataGridView1.RowHeadersDefaultCellStyle = rowHeadersStyle;
+            this.dataGridView1.RowHeadersWidth = 100;
+            this.dataGridView1.RowHeadersWidthSizeMode = DataGridViewRowHeadersWidthSizeMode.DisableResizing;
+            this.dataGridView1.RowTemplate.DefaultCellStyle.ForeColor = SystemColors.ActiveCaptionText;
+            this.dataGridView1.RowTemplate.ReadOnly = true;
+            this.dataGridView1.SelectionMode = DataGridViewSelectionMode.FullRowSelect;
+            this.dataGridView1.Size = new Size(0x15a, 0xb3);
+            this.dataGridView1.TabIndex = 13;
+            this.dataGridView1.Visible = false;
+            colorTempColumnStyle.Alignment = DataGridViewContentAlignment.MiddleCenter;
+            colorTempColumnStyle.BackColor = SystemColors.Window;
+            colorTempColumnStyle.ForeColor = SystemColors.ActiveCaptionText;
+            colorTempColumnStyle.SelectionBackColor = SystemColors.Highlight;
+            colorTempColumnStyle.SelectionForeColor = SystemColors.ActiveCaptionText;
+            this.colorTemp.DefaultCellStyle = colorTempColumnStyle;
+            this.colorTemp.HeaderText = "Color Temperature";
+            this.colorTemp.MinimumWidth = 150;
+            this.colorTemp.Name = "colorTemp";
+            this.colorTemp.ReadOnly = true;
+            this.colorTemp.Resizable = DataGridViewTriState.False;
+            this.colorTemp.Width = 150;
+            dEColumnStyle.Alignment = DataGridViewContentAlignment.MiddleCenter;
+            dEColumnStyle.BackColor = SystemColors.Window;
+            dEColumnStyle.ForeColor = SystemColors.ActiveCaptionText;
+            dEColumnStyle.SelectionBackColor = SystemColors.Highlight;
+            dEColumnStyle.SelectionForeColor = SystemColors.ActiveCaptionText;
+            this.dE.DefaultCellStyle = dEColumnStyle;
+            this.dE.HeaderText = "dE";
+            this.dE.MinimumWidth = 0x5d;
+            this.dE.Name = "dE";
+            this.dE.ReadOnly = true;
+            this.dE.Resizable = DataGridViewTriState.False;
+            this.dE.Width = 0x5d;
+            this.buttonNextPrev.BackgroundImageLayout = ImageLayout.None;
+            this.buttonNextPrev.ForeColor = Color.Black;
+            this.buttonNextPrev.Location = new Point(0x128, 0x10c);
+            this.buttonNextPrev.Name = "buttonNextPrev";
+            this.buttonNextPrev.Size = new Size(86, 0x1a);
+            this.buttonNextPrev.TabIndex = 12;
+            this.buttonNextPrev.Text = "Next >>";
+            this.buttonNextPrev.UseVisualStyleBackColor = true;
+            this.buttonNextPrev.Click += new EventHandler(this.buttonNextPrev_Click);
+            this.groupBox3.Controls.Add(this.colourTempComboBox);
+            this.groupBox3.Controls.Add(this.brightnessComboBox);
+            this.groupBox3.Controls.Add(this.label4);
+            this.groupBox3.Controls.Add(this.label2);
+            this.groupBox3.Location = new Point(0x11, 0x10d);
+            this.groupBox3.Name = "groupBox3";
+            this.groupBox3.Size = new Size(0x1a0, 0x62);
+            this.groupBox3.TabIndex = 10;
+            this.groupBox3.TabStop = false;
+            this.groupBox3.Text = "Calibration Settings";
+            this.colourTempComboBox.DropDownStyle = ComboBoxStyle.DropDownList;
+            this.colourTempComboBox.Enabled = false;
+            this.colourTempComboBox.FormattingEnabled = true;
+            colourTempItems = new object[] { "6504K (D65)", "9305K (D93)" };
+            this.colourTempComboBox.Items.AddRange(colourTempItems);
+            this.colourTempComboBox.Location = new Point(0x8a, 0x3f);
+            this.colourTempComboBox.Name = "colourTempComboBox";
+            this.colourTempComboBox.Size = new Size(0x79, 0x15);
+            this.colourTempComboBox.TabIndex = 3;
+            this.brightnessComboBox.DropDownStyle = ComboBoxStyle.DropDownList;
+            this.brightnessComboBox.Enabled = false;
+            this.brightnessComboBox.FormattingEnabled = true;
+            brightnessItems = new object[] { "Native", "Matched" };
+            this.brightnessComboBox.Items.AddRange(brightnessItems);
+            this.brightnessComboBox.Location = new Point(0x8a, 0x21);
+            this.brightnessComboBox.Name = "brightnessComboBox";
+            this.brightnessComboBox.Size = new Size(0x79, 0x15);
+            this.brightnessComboBox.TabIndex = 2;
+            this.label4.AutoSize = true;
+            this.label4.Location = new Point(0x13, 0x3f);
+            this.label4.Name = "label4";
+            this.label4.Size = new Size(0x61, 13);
+            this.label4.TabIndex = 1;
+            this.label4.Text = "Color Temperature:";
+            this.label2.AutoSize = true;
+            this.label2.Location = new Point(0x13, 0x21);
+            this.label2.Name = "label2";
+            this.label2.Size = new Size(0x3b, 13);
+            this.label2.TabIndex = 0;
+            this.label2.Text = "Brightness:";
+            base.AutoScaleDimensions = new SizeF(6f, 13f);
+            base.AutoScaleMode = AutoScaleMode.Font;
+            this.BackColor = SystemColors.Control;
+            base.BackgroundImage = (Image) resources.GetObject("$this.BackgroundImage");
+            this.BackgroundImageLayout = ImageLayout.None;
+            base.ClientSize = new Size(450, 0x2b3);
+            base.Controls.Add(this.groupBox3);
+            base.Controls.Add(this.groupBox2);
+            base.Controls.Add(this.groupBox1);
+            base.Icon = (Icon) resources.GetObject("$this.Icon");
+            base.MaximizeBox = false;
+            base.MinimizeBox = false;
+            base.Name = "MainForm";
+            base.StartPosition = FormStartPosition.CenterScreen;
+            this.Text = "Galdavio Calibrator";
+            this.groupBox1.ResumeLayout(false);
+            this.groupBox1.PerformLayout();
+            ((ISupportInitialize) this.chartLut).EndInit();
+            this.groupBox2.ResumeLayout(false);
+            this.groupBox2.PerformLayout();
+            ((ISupportInitialize) this.dataGridView1).EndInit();
+            this.groupBox3.ResumeLayout(false);
+            this.groupBox3.PerformLayout();
+            base.ResumeLayout(false);
+        }
+
+        private void buttonCancel_Click(object sender, EventArgs e)
+        {
+            this.cancelRequested = true;
+        }
+
+        private void buttonNextPrev_Click(object sender, EventArgs e)
+        {
+            // chartShown records which results page is showing. Each click shows the other page
+            // and relabels the button to point back.
+            if (this.chartShown)
+            {
+                this.chartLut.Visible = false;
+                this.labelGreyScale.Visible = true;
+                this.dataGridView1.Visible = true;
+                this.buttonNextPrev.Text = "<< Prev";
+                this.chartShown = false;
+            }
+            else
+            {
+                this.chartLut.Visible = true;
+                this.labelGreyScale.Visible = false;
+                this.dataGridView1.Visible = false;
+                this.buttonNextPrev.Text = "Next >>";
+                this.chartShown = true;
+            }
+        }
+
+        protected override void WndProc(ref Message m)
+        {
+            Form aboutForm = null;
+            // Base handling runs first, so the system command has been processed before the About
+            // dialog opens.
+            base.WndProc(ref m);
+            // 0x112 is WM_SYSCOMMAND. Only command value 1 opens the modal About dialog; every
+            // other system command passes through untouched.
+            if ((m.Msg == 0x112) && (((int) m.WParam) == 1))
+            {
+                aboutForm = new AboutForm();
+                aboutForm.ShowDialog();
+            }
+        }
+    }
+}

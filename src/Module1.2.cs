@@ -1,4 +1,6 @@
 using Native;
+using NativeExceptions;
+using PeldeDex;
 using Ui;
 using Reflection;
 using Microsoft.VisualC;
@@ -351,6 +353,40 @@ unsafe internal partial class Module1
         return result;
     }
 
+    /// <summary>
+    /// Cubic-spline interpolation in a coarse, uniformly spaced table. As in LookupTableValue, a
+    /// wavelength outside [first, last] is clamped to the nearest end and the result is 0; a
+    /// wavelength inside gives 1.
+    /// </summary>
+    internal unsafe static int zg(Measurement* m, double* @as, double by)
+    {
+        int result = 1;
+        int count = m->Count;
+        int error = 0;
+        int index = 0;
+        double* x = stackalloc double[count];
+        double* slope = stackalloc double[count];
+        double* square = stackalloc double[count];
+        double* cube = stackalloc double[count];
+        if (by < m->First)
+        {
+            by = m->First;
+            result = 0;
+        }
+        if (by > m->Last)
+        {
+            by = m->Last;
+            result = 0;
+        }
+        for (int i = 0; i < count; i++)
+        {
+            x[i] = m->First + i * (m->Last - m->First) / (count - 1.0);
+        }
+        BuildCubicSpline(count, 0, 0, 0, 0, x, m->Samples, slope, square, cube, &error);
+        *@as = EvaluateSpline(count, by, x, m->Samples, slope, square, cube, &index);
+        return result;
+    }
+
     internal unsafe static int LookupScaled(Measurement* m, double* @as, double by)
     {
         int result = LookupAdaptive(m, @as, by);
@@ -394,6 +430,32 @@ unsafe internal partial class Module1
     internal unsafe static void ApplyCalibrationTableDirect(CalibrationData* m, double* @as, Measurement* by)
     {
         zh(m, 0, @as, by);
+    }
+
+    /// <summary>
+    /// The calibration data holds its tables one after another. Table @as, looked up at each
+    /// wavelength of the spectrum @do and weighted by its sample, is summed into *by: adaptively
+    /// (zg) or by linear interpolation only (zh).
+    /// </summary>
+    internal unsafe static void zg(CalibrationData* m, int @as, double* by, Measurement* @do)
+    {
+        SumCalibrationTable((Measurement*)m + @as, by, @do, &LookupScaled);
+    }
+
+    internal unsafe static void zh(CalibrationData* m, int @as, double* by, Measurement* @do)
+    {
+        SumCalibrationTable((Measurement*)m + @as, by, @do, &LookupScaledDirect);
+    }
+
+    internal unsafe static void SumCalibrationTable(Measurement* m, double* @as, Measurement* by, delegate*<Measurement*, double*, double, int> lookup)
+    {
+        double weight = 0;
+        *@as = 0;
+        for (int i = 0; i < by->Count; i++)
+        {
+            lookup(m, &weight, by->First + i * (by->Last - by->First) / (by->Count - 1.0));
+            *@as += weight * by->Samples[i];
+        }
     }
 
     internal unsafe static void DisposeCalibrationData(CalibrationData* m)
@@ -751,6 +813,47 @@ unsafe internal partial class Module1
         RegisterUnloadEvents(m);
     }
 
+    /// <summary>
+    /// Native initialisation: the exit-function table that BeginUnload runs.
+    /// </summary>
+    [SecurityCritical]
+    internal unsafe static void zg(ModuleHandle2* m)
+    {
+        SetHandleTarget((HandleHolder*)m, "The C++ module failed to load during native initialization.\n");
+        InitializeFunctionTable();
+    }
+
+    /// <summary>
+    /// Process initialisation: marks the module's lifetime as started.
+    /// </summary>
+    [SecurityCritical]
+    internal unsafe static void zh(ModuleHandle2* m)
+    {
+        SetHandleTarget((HandleHolder*)m, "The C++ module failed to load during process initialization.\n");
+        Slot171 = LifetimeState.LifetimeStatus.Initialized;
+    }
+
+    /// <summary>
+    /// Runs the functions of the exit-function table, the last added first, then frees the table.
+    /// </summary>
+    [SecurityCritical]
+    internal unsafe static void afy()
+    {
+        if (Slot185 != null)
+        {
+            delegate*<void>* start = (delegate*<void>*)DecodePointer(Slot185);
+            delegate*<void>* end = (delegate*<void>*)DecodePointer(Slot191);
+            while (end > start)
+            {
+                end--;
+                (*end)();
+            }
+            Marshal.FreeHGlobal(new IntPtr(start));
+            Slot185 = null;
+            Slot191 = null;
+        }
+    }
+
     [SecurityCritical]
     internal static void BeginUnload()
     {
@@ -913,6 +1016,39 @@ unsafe internal partial class Module1
     {
         Slot194 = null;
         zh(m);
+    }
+
+    /// <summary>
+    /// Keeps the lock object m in a new GCHandle at Slot194.
+    /// </summary>
+    [SecurityCritical]
+    internal unsafe static void zh(object m)
+    {
+        Slot194 = GCHandle.ToIntPtr(GCHandle.Alloc(m)).ToPointer();
+    }
+
+    /// <summary>
+    /// The lock object held at Slot194, or null when there is none.
+    /// </summary>
+    [SecurityCritical]
+    internal static object akw()
+    {
+        ValueType handle = GetHandleValue();
+        return handle == null ? null : ((GCHandle)handle).Target;
+    }
+
+    /// <summary>
+    /// Frees the lock object's handle when the last scope is left.
+    /// </summary>
+    [SecurityCritical]
+    internal unsafe static void afs()
+    {
+        ValueType handle = GetHandleValue();
+        if (handle != null)
+        {
+            ((GCHandle)handle).Free();
+            Slot194 = null;
+        }
     }
 
     [DebuggerStepThrough]
@@ -1109,6 +1245,15 @@ unsafe internal partial class Module1
             ResolveFunctionPointer(&agu);
         }
         return 1;
+    }
+
+    /// <summary>
+    /// The start of the exit-function table.
+    /// </summary>
+    [SecurityCritical]
+    internal unsafe static void* agu()
+    {
+        return DecodePointer(Slot185);
     }
 
     internal static void ResetXg()

@@ -1,8 +1,12 @@
 using System;
+using System.Diagnostics;
 using System.Runtime.CompilerServices;
 using System.Runtime.ConstrainedExecution;
+using System.Runtime.ExceptionServices;
 using System.Runtime.InteropServices;
 using System.Security;
+using System.Security.Permissions;
+using System.Threading;
 using Native;
 using b;
 
@@ -1157,4 +1161,118 @@ internal partial class Module1
 	[DllImport("MSVCR100.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl, EntryPoint = "__FrameUnwindFilter", ExactSpelling = false, PreserveSig = true)]
 	[SuppressUnmanagedCodeSecurity]
 	internal unsafe static extern int FrameUnwindFilter(FrameContext* _);
+
+	// Returns 1 and counts the throw in the thread data when the record is a C++ exception.
+	[SecurityCritical]
+	[ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
+	internal unsafe static int IsCxxExceptionRecord(void* m)
+	{
+		// A null argument returns 0 without touching the thread data.
+		if (m == null)
+		{
+			return 0;
+		}
+
+		// The argument points to a pointer to the record, and the record is read as a run of
+		// 32-bit ints.
+		ExceptionHeader* record = *(ExceptionHeader**)m;
+		int* fields = (int*)record;
+		// Both the first field's fixed code and a value of 3 in the fifth field must match before
+		// any other field is looked at.
+		if (fields[0] == -529697949 && fields[4] == 3)
+		{
+			if (fields[5] == 26820608 || fields[7] == 0)
+			{
+				// The outer test also passes on a fields[5] match alone, but the throw is counted
+				// only when fields[7] is zero. Otherwise the method returns 0.
+				if (fields[7] == 0)
+				{
+					// The counter sits at byte offset 144 of the block returned by GetPtd. Each
+					// matching call adds one to it.
+					int* processingThrow = (int*)((byte*)GetPtd() + 144);
+					*processingThrow = *processingThrow + 1;
+					return 1;
+				}
+			}
+		}
+		return 0;
+	}
+
+	[ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
+	internal static int GetAlignment()
+	{
+		// This is a fixed 16-byte alignment, independent of the platform.
+		return 16;
+	}
+
+	[DebuggerStepThrough]
+	internal static ModuleHandle GetModuleHandle()
+	{
+		// Tokens are resolved against this module, so a token passed to ResolveFunctionPointer
+		// must come from the same module.
+		return typeof(Reflection.ReflectedType).Module.ModuleHandle;
+	}
+
+	[DebuggerStepThrough]
+	[SecurityCritical]
+	internal unsafe static delegate*<void*> ResolveFunctionPointer(delegate*<void*> m)
+	{
+		ModuleHandle handle = GetModuleHandle();
+		// The pointer value is reinterpreted as a metadata token and narrowed to int.
+		RuntimeMethodHandle method = handle.ResolveMethodHandle((int)(void*)m);
+		IntPtr pointer = method.GetFunctionPointer();
+		return (delegate*<void*>)pointer.ToPointer();
+	}
+
+	[ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
+	[HandleProcessCorruptedStateExceptions]
+	[SecurityCritical]
+	[SecurityPermission(SecurityAction.Assert, UnmanagedCode=true)]
+	internal unsafe static void FreeFrameChain(FrameNode* m)
+	{
+		FrameNode* ptr = null;
+		FrameNode* ptr2 = null;
+		bool flag = false;
+		// The constrained region keeps lock release in the finally from being skipped by thread
+		// aborts or out-of-memory during JIT.
+		RuntimeHelpers.PrepareConstrainedRegions();
+		try
+		{
+			RuntimeHelpers.PrepareConstrainedRegions();
+			// The empty try with work in the finally makes taking the lock and setting the flag
+			// one uninterruptible step.
+			try
+			{
+			}
+			finally
+			{
+				Thread.BeginThreadAffinity();
+				Lock(14);
+				flag = true;
+			}
+
+			// The list head is at offset 4. Each node holds its payload pointer at offset 0 and
+			// the next node at offset 4.
+			ptr = *(FrameNode**)((byte*)m + 4);
+			while (ptr != null)
+			{
+				// The next pointer is read before the node is freed, because the node cannot be
+				// read once it is released.
+				ptr2 = *(FrameNode**)((byte*)ptr + 4);
+				Free(*(void**)ptr);
+				Free((void*)ptr);
+				ptr = ptr2;
+			}
+		}
+		finally
+		{
+			// The lock is released only if it was actually taken, so a failure before Lock(14)
+			// does not unlock someone else's lock.
+			if (flag)
+			{
+				Unlock(14);
+				Thread.EndThreadAffinity();
+			}
+		}
+	}
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
+using Model;
 using System.Windows.Forms;
 
 namespace Devices
@@ -53,7 +54,7 @@ namespace Devices
                     spyder.ReadInto(reading);
                     // One Reading object is reused for all ten samples, and negative Y values
                     // count as 0.
-                    value = ClampToZero(reading.Y);
+                    value = ClampToZero(reading.CoordinateY);
                     if (value <= threshold)
                     {
                         hits++;

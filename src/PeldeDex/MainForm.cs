@@ -4,8 +4,10 @@ namespace PeldeDex {
     using System.Drawing;
     using System.Windows.Forms;
     using System.Windows.Forms.DataVisualization.Charting;
+    using Devices;
     using Model;
     using NativeExceptions;
+    using Ui;
 
     public partial class MainForm : Form
     {
@@ -70,6 +72,23 @@ namespace PeldeDex {
         private RadioButton device1Radio;
 
         private IContainer components;
+
+        public unsafe MainForm()
+        {
+            this.InitializeComponent();
+            this.calibrator = new SerialCalibrator();
+            // The radio buttons overlap labelDeviceName: they are shown only when Detect finds two
+            // devices.
+            this.device1Radio.Visible = false;
+            this.device2Radio.Visible = false;
+            this.chartShown = true;
+            // The About item of the window's system menu sends WM_SYSCOMMAND with command 1, which
+            // WndProc answers.
+            fixed (char* text = "About Galdavio Calibrator...")
+            {
+                Module1.AppendMenuW(Module1.GetSystemMenu((Native.WindowHandle*)this.Handle.ToPointer(), 0), 0, 1, text);
+            }
+        }
 
         protected override void Dispose(bool disposing)
         {
@@ -492,6 +511,18 @@ namespace PeldeDex {
             this.groupBox3.ResumeLayout(false);
             this.groupBox3.PerformLayout();
             base.ResumeLayout(false);
+        }
+
+        private void buttonDetect_Click(object sender, EventArgs e)
+        {
+        }
+
+        private void buttonResetDevice_Click(object sender, EventArgs e)
+        {
+        }
+
+        private void buttonCalibrate_Click(object sender, EventArgs e)
+        {
         }
 
         private void buttonCancel_Click(object sender, EventArgs e)

@@ -1,4 +1,6 @@
 using System.Runtime.InteropServices;
+using Model;
+using Native;
 
 namespace Devices
 {
@@ -40,6 +42,56 @@ namespace Devices
         private void cleanup()
         {
             Close();
+        }
+
+        // ************************************************************************
+        // Procedure: Start
+        // Purpose: Opens the first i1Display 3 through the SDK.
+        // Inputs: None
+        // Outputs: None
+        // Exceptions: DeviceError when the SDK finds or opens no device.
+        // ************************************************************************
+
+        public override unsafe void Start()
+        {
+            void* handle = null;
+            DeviceResult result = Module1.i1d3Initialize();
+            if (result == DeviceResult.Success)
+            {
+                result = Module1.I1d3GetDeviceHandle(0, &handle);
+            }
+            if (result == DeviceResult.Success)
+            {
+                result = Module1.i1d3DeviceOpen(handle);
+            }
+            if (result != DeviceResult.Success)
+            {
+                Module1.i1d3Destroy();
+                throw new DeviceError(string.Format("The i1Display 3 colorimeter could not be opened (error {0:d}).\nIs it correctly connected?", (int)result));
+            }
+            pOpenDispCalibator = handle;
+            fOpenMappcDevice = true;
+        }
+
+        // ************************************************************************
+        // Procedure: ReadInto
+        // Purpose: Measures the display and stores its X, Y and Z in cd/m2.
+        // Inputs: displayColor The reading to fill.
+        // Outputs: None
+        // Exceptions: DeviceError when the measurement fails.
+        // ************************************************************************
+
+        public override unsafe void ReadInto(Reading displayColor)
+        {
+            DeviceData data;
+            DeviceResult result = Module1.I1d3MeasureXyz(pOpenDispCalibator, &data);
+            if (result != DeviceResult.Success)
+            {
+                throw new DeviceError(string.Format("The i1Display 3 colorimeter could not take a reading (error {0:d}).\nIs it correctly connected?", (int)result));
+            }
+            displayColor.CoordinateX = (float)data.X;
+            displayColor.CoordinateY = (float)data.Y;
+            displayColor.CoordinateZ = (float)data.Z;
         }
 
         public override unsafe void Close()

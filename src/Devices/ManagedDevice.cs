@@ -1,4 +1,6 @@
 using System.Runtime.InteropServices;
+using Model;
+using Native;
 
 namespace Devices
 {
@@ -42,6 +44,48 @@ namespace Devices
         private void cleanup()
         {
             Close();
+        }
+
+        // ************************************************************************
+        // Procedure: Start
+        // Purpose: Opens the Spyder through its library.
+        // Inputs: None
+        // Outputs: None
+        // Exceptions: DeviceError when the library finds or opens no device.
+        // ************************************************************************
+
+        public override unsafe void Start()
+        {
+            DcHandle handle;
+            byte status = Module1.DC_Startup(&handle, 0);
+            if (status != 0)
+            {
+                throw new DeviceError(string.Format("The Spyder colorimeter could not be opened (error {0:d}).\nIs it correctly connected?", status));
+            }
+            fOpenDevice = true;
+        }
+
+        // ************************************************************************
+        // Procedure: ReadInto
+        // Purpose: Measures the display, averaging level samples, and stores its
+        //          X, Y and Z in cd/m2.
+        // Inputs: displayColor The reading to fill.
+        // Outputs: None
+        // Exceptions: DeviceError when the measurement fails.
+        // ************************************************************************
+
+        public override unsafe void ReadInto(Reading displayColor)
+        {
+            int x, y, z;
+            byte status = Module1.DC_GetXYZ((ushort)level, &x, &y, &z);
+            if (status != 0)
+            {
+                throw new DeviceError(string.Format("The Spyder colorimeter could not take a reading (error {0:d}).\nIs it correctly connected?", status));
+            }
+            // The library gives thousandths of cd/m2.
+            displayColor.CoordinateX = x / 1000f;
+            displayColor.CoordinateY = y / 1000f;
+            displayColor.CoordinateZ = z / 1000f;
         }
 
         public override void Close()

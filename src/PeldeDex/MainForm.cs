@@ -1,7 +1,10 @@
 namespace PeldeDex {
     using System;
+    using System.Collections.Generic;
     using System.ComponentModel;
     using System.Drawing;
+    using System.IO;
+    using System.IO.Ports;
     using System.Windows.Forms;
     using System.Windows.Forms.DataVisualization.Charting;
     using Devices;
@@ -515,10 +518,105 @@ namespace PeldeDex {
 
         private void buttonDetect_Click(object sender, EventArgs e)
         {
+            List<string> ports = new List<string>();
+            List<string> names = new List<string>();
+            string status = null;
+            foreach (string port in SerialPort.GetPortNames())
+            {
+                try
+                {
+                    this.calibrator.Connect(port);
+                    this.calibrator.RequestSpec();
+                    names.Add(this.calibrator.ReadString());
+                    ports.Add(port);
+                }
+                catch (Exception ex) when (ex is TimeoutException || ex is IOException || ex is UnauthorizedAccessException || ex is DeviceError)
+                {
+                    // A port that does not answer holds no Galdavio device.
+                }
+                finally
+                {
+                    this.calibrator.Disconnect();
+                }
+            }
+            try
+            {
+                if (ports.Count > 0)
+                {
+                    status = this.Request(ports[0], c => c.RequestStatus());
+                }
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message, "Galdavio Calibrator", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                return;
+            }
+            // One device is named by the label, two by the radio buttons, the first checked. Each
+            // control keeps its device's port.
+            this.labelDeviceName.Text = (ports.Count > 0) ? names[0] : "None found";
+            this.labelDeviceName.Tag = (ports.Count > 0) ? ports[0] : null;
+            this.labelDeviceName.Visible = ports.Count < 2;
+            this.device1Radio.Visible = ports.Count >= 2;
+            this.device2Radio.Visible = ports.Count >= 2;
+            if (ports.Count >= 2)
+            {
+                this.device1Radio.Text = names[0];
+                this.device1Radio.Tag = ports[0];
+                this.device2Radio.Text = names[1];
+                this.device2Radio.Tag = ports[1];
+            }
+            this.device1Radio.Checked = true;
+            if (status != null)
+            {
+                this.labelStatus.Text = status;
+            }
+            this.buttonCalibrate.Enabled = ports.Count > 0;
+            this.buttonResetDevice.Enabled = ports.Count > 0;
+            this.colourTempComboBox.Enabled = ports.Count > 0;
+            this.brightnessComboBox.Enabled = ports.Count > 0;
+            if (ports.Count > 0)
+            {
+                this.colourTempComboBox.SelectedIndex = 0;
+                this.brightnessComboBox.SelectedIndex = 0;
+            }
         }
 
         private void buttonResetDevice_Click(object sender, EventArgs e)
         {
+            try
+            {
+                this.labelStatus.Text = this.Request(this.ChosenPort(), c => c.ResetLut());
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message, "Galdavio Calibrator", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+            }
+        }
+
+        /// <summary>
+        /// The port of the device that Calibrate and Reset Device talk to: the checked radio
+        /// button's, or the only device's.
+        /// </summary>
+        private string ChosenPort()
+        {
+            return (string)(this.device2Radio.Checked ? this.device2Radio.Tag : this.labelDeviceName.Tag);
+        }
+
+        /// <summary>
+        /// Connects to the device on port, sends it the request and returns its reply.
+        /// </summary>
+        private string Request(string port, Action<SerialCalibrator> request)
+        {
+            this.calibrator.Connect(port);
+            try
+            {
+                request(this.calibrator);
+                return this.calibrator.ReadString();
+            }
+            finally
+            {
+                this.calibrator.Disconnect();
+            }
         }
 
         private void buttonCalibrate_Click(object sender, EventArgs e)

@@ -33,6 +33,40 @@ namespace Devices
         }
 
         // ************************************************************************
+        // Procedure: ReadStep
+        // Purpose: One calibration reading: reports the step, shows the patch on
+        //          the Galdavio device, waits for the display to settle and reads
+        //          it with the colorimeter, negative values counting as 0.
+        // Inputs: label The status label.
+        //         galdavio The connected Galdavio device.
+        //         spyder The open colorimeter.
+        //         red, green, blue The patch.
+        //         reading The reading to fill.
+        //         checkLight True to confirm that light reaches the sensor.
+        // Outputs: None
+        // Exceptions: DeviceError when no light reaches the sensor.
+        // ************************************************************************
+
+        public void ReadStep(Label label, SerialCalibrator galdavio, DeviceBase spyder, byte red, byte green, byte blue, Reading reading, [MarshalAs(UnmanagedType.U1)] bool checkLight)
+        {
+            ReportStep(label);
+            galdavio.ShowPatch(red, green, blue);
+            if (enabled)
+            {
+                Module1.Sleep((uint)delay);
+            }
+            spyder.ReadInto(reading);
+            reading.CoordinateX = ClampToZero(reading.CoordinateX);
+            reading.CoordinateY = ClampToZero(reading.CoordinateY);
+            reading.CoordinateZ = ClampToZero(reading.CoordinateZ);
+            // 0.5 cd/m2 or less from a full primary means that no light reaches the sensor.
+            if (checkLight && IsBelowThreshold(reading.CoordinateY, 0.5, spyder))
+            {
+                throw new DeviceError("No light from the display reaches the colorimeter.\nPlease place it on the screen and try again");
+            }
+        }
+
+        // ************************************************************************
         // Function: IsBelowThreshold
         // Purpose: When the value is at or below the threshold, takes ten more
         //          readings and reports whether at least five of them are too.
@@ -71,13 +105,13 @@ namespace Devices
 
         private void ReportStep(Label label)
         {
-            // The counter is shown before it is incremented and starts at 0, so the first call
-            // reads "Step 0 of 20".
+            // The counter is incremented before it is shown and starts at 0, so the first call
+            // reads "Step 1 of 20" and the twentieth "Step 20 of 20".
+            stepCount++;
             label.Text = string.Format("Getting calibration data...Step {0:d} of 20", stepCount);
             // DoEvents repaints the label during the blocking reads, and it also lets other UI
             // events run here.
             Application.DoEvents();
-            stepCount++;
         }
 
         private float ClampToZero(float value)

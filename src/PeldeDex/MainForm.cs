@@ -621,6 +621,282 @@ namespace PeldeDex {
 
         private void buttonCalibrate_Click(object sender, EventArgs e)
         {
+            // Target white chromaticity of the chosen colour temperature: D65 or D93.
+            double[] white = (this.colourTempComboBox.SelectedIndex == 1) ? new double[] { 0.2831, 0.2971 } : new double[] { 0.3127, 0.3290 };
+            bool matched = this.brightnessComboBox.SelectedIndex == 1;
+            string statusBefore = this.labelStatus.Text;
+            Reading[] readings = new Reading[20];
+            byte[][] lut = new byte[3][];
+            DeviceBase colorimeter = null;
+            double luminance = 0;
+            bool finished = false;
+            this.cancelRequested = false;
+            this.SetRunning(true);
+            try
+            {
+                colorimeter = OpenColorimeter();
+                this.calibrator.Connect(this.ChosenPort());
+                // Readings are of the native display.
+                this.calibrator.ResetLut();
+                using (CalibrationReader reader = new CalibrationReader())
+                {
+                    reader.SetEnabled(true);
+                    reader.SetDelay(200);
+                    for (int step = 0; step < 20 && !(bool)this.cancelRequested; step++)
+                    {
+                        // Readings 1-3: red, green, blue; 4-14: greys at k/10, k = 0..10; then,
+                        // once the LUT is sent, 15-20: greys at 100, 80, 60, 40, 20 and 10 %.
+                        byte[] patch = new byte[3];
+                        if (step < 3)
+                        {
+                            patch[step] = 255;
+                        }
+                        else
+                        {
+                            patch[0] = patch[1] = patch[2] = (byte)Math.Round(255 * ((step < 14) ? (step - 3) / 10.0 : GreyPercent[step - 14] / 100.0), MidpointRounding.AwayFromZero);
+                        }
+                        readings[step] = new Reading();
+                        reader.ReadStep(this.labelStatus, this.calibrator, colorimeter, patch[0], patch[1], patch[2], readings[step], step < 3);
+                        if (step == 13)
+                        {
+                            lut = BuildLuts(readings, white, matched, out luminance);
+                            for (int channel = 0; channel < 3; channel++)
+                            {
+                                this.calibrator.SendLut(channel, lut[channel]);
+                            }
+                        }
+                    }
+                }
+                if ((bool)this.cancelRequested)
+                {
+                    // The device LUT is left as reset and no results are shown.
+                    this.calibrator.ResetLut();
+                }
+                else
+                {
+                    this.calibrator.RequestStatus();
+                    finished = true;
+                }
+                this.labelStatus.Text = this.calibrator.ReadString();
+            }
+            catch (Exception ex)
+            {
+                this.labelStatus.Text = statusBefore;
+                MessageBox.Show(ex.Message, "Galdavio Calibrator", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+            }
+            finally
+            {
+                if (colorimeter != null)
+                {
+                    colorimeter.Close();
+                    colorimeter.Dispose();
+                }
+                this.calibrator.Disconnect();
+                this.SetRunning(false);
+            }
+            if (finished)
+            {
+                this.ShowResults(readings, lut, white, luminance);
+            }
+        }
+
+        /// <summary>
+        /// The grey levels of readings 15 to 20, in percent.
+        /// </summary>
+        private static readonly int[] GreyPercent = { 100, 80, 60, 40, 20, 10 };
+
+        /// <summary>
+        /// While a calibration runs only Cancel is at hand.
+        /// </summary>
+        private void SetRunning(bool running)
+        {
+            this.buttonCalibrate.Visible = !running;
+            this.buttonCancel.Visible = running;
+            this.buttonCancel.Enabled = running;
+            this.buttonDetect.Enabled = !running;
+            this.buttonResetDevice.Enabled = !running;
+            this.colourTempComboBox.Enabled = !running;
+            this.brightnessComboBox.Enabled = !running;
+        }
+
+        /// <summary>
+        /// Opens the i1Display 3, or else the Spyder.
+        /// </summary>
+        private static DeviceBase OpenColorimeter()
+        {
+            DeviceBase colorimeter = new HandleDevice();
+            try
+            {
+                colorimeter.Start();
+            }
+            catch (Exception)
+            {
+                colorimeter.Dispose();
+                colorimeter = new ManagedDevice();
+                try
+                {
+                    colorimeter.Start();
+                }
+                catch (Exception)
+                {
+                    colorimeter.Dispose();
+                    throw new DeviceError("No colorimeter was found.\nPlease connect an i1Display 3 or a Spyder and try again");
+                }
+            }
+            return colorimeter;
+        }
+
+        /// <summary>
+        /// The three channel LUTs from readings 1 to 14, less the black of reading 4: the amounts
+        /// g of the primaries that make the target white, scaled by the brightness rule to the
+        /// white luminance, and LUT_c[i] = f^-1(g_c * (i/255)^2.2), f being the grey response
+        /// normalised to 1.
+        /// </summary>
+        private static byte[][] BuildLuts(Reading[] readings, double[] white, bool matched, out double luminance)
+        {
+            double[,] primaries = new double[3, 3];
+            double[] response = new double[11];
+            Reading black = readings[3];
+            for (int channel = 0; channel < 3; channel++)
+            {
+                primaries[0, channel] = readings[channel].CoordinateX - black.CoordinateX;
+                primaries[1, channel] = readings[channel].CoordinateY - black.CoordinateY;
+                primaries[2, channel] = readings[channel].CoordinateZ - black.CoordinateZ;
+            }
+            for (int k = 0; k <= 10; k++)
+            {
+                response[k] = (readings[3 + k].CoordinateY - black.CoordinateY) / (readings[13].CoordinateY - black.CoordinateY);
+            }
+            double[] amounts = Solve(primaries, new double[] { white[0] / white[1], 1, (1 - white[0] - white[1]) / white[1] });
+            luminance = WhiteLuminance(1 / Math.Max(amounts[0], Math.Max(amounts[1], amounts[2])), matched);
+            byte[][] lut = new byte[3][];
+            for (int channel = 0; channel < 3; channel++)
+            {
+                lut[channel] = BuildLut(response, amounts[channel] * luminance);
+            }
+            return lut;
+        }
+
+        /// <summary>
+        /// Native: the brightest white at the target colour; Matched: 80 cd/m2, the sRGB
+        /// reference, or the native white where the display is dimmer.
+        /// </summary>
+        private static double WhiteLuminance(double native, bool matched)
+        {
+            return matched ? Math.Min(80, native) : native;
+        }
+
+        /// <summary>
+        /// One channel's LUT: the drive level whose normalised response, response[k] at level
+        /// k/10, is amount * (i/255)^2.2, through a cubic spline of the inverse response; rounded
+        /// and clamped to 0..255.
+        /// </summary>
+        private static unsafe byte[] BuildLut(double[] response, double amount)
+        {
+            byte[] lut = new byte[256];
+            double* levels = stackalloc double[11];
+            double* slope = stackalloc double[11];
+            double* square = stackalloc double[11];
+            double* cube = stackalloc double[11];
+            int error = 0;
+            int index = 0;
+            for (int k = 0; k <= 10; k++)
+            {
+                levels[k] = 25.5 * k;
+            }
+            fixed (double* f = response)
+            {
+                Module1.BuildCubicSpline(11, 0, 0, 0, 0, f, levels, slope, square, cube, &error);
+                if (error != 0)
+                {
+                    throw new DeviceError("The grey readings do not rise with the grey level.\nPlease retry the calibration");
+                }
+                for (int i = 0; i < 256; i++)
+                {
+                    double level = Module1.EvaluateSpline(11, amount * Math.Pow(i / 255.0, 2.2), f, levels, slope, square, cube, &index);
+                    lut[i] = (byte)Math.Max(0, Math.Min(255, Math.Round(level, MidpointRounding.AwayFromZero)));
+                }
+            }
+            return lut;
+        }
+
+        /// <summary>
+        /// Solves m * x = v by Cramer's rule.
+        /// </summary>
+        private static double[] Solve(double[,] m, double[] v)
+        {
+            double[] x = new double[3];
+            for (int column = 0; column < 3; column++)
+            {
+                double[,] replaced = (double[,])m.Clone();
+                for (int row = 0; row < 3; row++)
+                {
+                    replaced[row, column] = v[row];
+                }
+                x[column] = Determinant(replaced) / Determinant(m);
+            }
+            return x;
+        }
+
+        private static double Determinant(double[,] m)
+        {
+            return m[0, 0] * (m[1, 1] * m[2, 2] - m[1, 2] * m[2, 1]) - m[0, 1] * (m[1, 0] * m[2, 2] - m[1, 2] * m[2, 0]) + m[0, 2] * (m[1, 0] * m[2, 1] - m[1, 1] * m[2, 0]);
+        }
+
+        /// <summary>
+        /// Plots the LUTs and lists readings 15 to 20 with their colour temperature and their dE
+        /// against the target grey (the target white at the calibrated luminance), then shows the
+        /// chart.
+        /// </summary>
+        private void ShowResults(Reading[] readings, byte[][] lut, double[] white, double luminance)
+        {
+            string[] names = { "Red", "Green", "Blue" };
+            for (int channel = 0; channel < 3; channel++)
+            {
+                Series series = this.chartLut.Series[names[channel]];
+                series.Points.Clear();
+                for (int i = 0; i < 256; i++)
+                {
+                    series.Points.AddXY(i, lut[channel][i]);
+                }
+            }
+            this.chartLut.Invalidate();
+            double[] whiteXyz = { luminance * white[0] / white[1], luminance, luminance * (1 - white[0] - white[1]) / white[1] };
+            this.dataGridView1.Rows.Clear();
+            for (int n = 0; n < GreyPercent.Length; n++)
+            {
+                Reading reading = readings[14 + n];
+                double sum = reading.CoordinateX + reading.CoordinateY + reading.CoordinateZ;
+                double x = reading.CoordinateX / sum;
+                double y = reading.CoordinateY / sum;
+                // McCamy's formula.
+                double m = (x - 0.3320) / (0.1858 - y);
+                double temperature = 449 * m * m * m + 3525 * m * m + 6823.3 * m + 5520.33;
+                double level = Math.Pow(GreyPercent[n] / 100.0, 2.2);
+                double[] measured = Lab(new double[] { reading.CoordinateX, reading.CoordinateY, reading.CoordinateZ }, whiteXyz);
+                double[] target = Lab(new double[] { whiteXyz[0] * level, whiteXyz[1] * level, whiteXyz[2] * level }, whiteXyz);
+                double dE = Math.Sqrt(Math.Pow(measured[0] - target[0], 2) + Math.Pow(measured[1] - target[1], 2) + Math.Pow(measured[2] - target[2], 2));
+                int row = this.dataGridView1.Rows.Add(string.Format("{0:F0}K", temperature), string.Format("{0:F2}", dE));
+                this.dataGridView1.Rows[row].HeaderCell.Value = GreyPercent[n] + "%";
+            }
+            if (!this.chartShown)
+            {
+                this.buttonNextPrev_Click(this, EventArgs.Empty);
+            }
+        }
+
+        /// <summary>
+        /// CIE L*a*b* of xyz relative to the white.
+        /// </summary>
+        private static double[] Lab(double[] xyz, double[] white)
+        {
+            double[] f = new double[3];
+            for (int n = 0; n < 3; n++)
+            {
+                double t = xyz[n] / white[n];
+                f[n] = (t > 216.0 / 24389) ? Math.Pow(t, 1.0 / 3) : (24389.0 / 27 * t + 16) / 116;
+            }
+            return new double[] { 116 * f[1] - 16, 500 * (f[0] - f[1]), 200 * (f[1] - f[2]) };
         }
 
         private void buttonCancel_Click(object sender, EventArgs e)

@@ -107,6 +107,8 @@ namespace GaldavioCalibrator.Tests
         [Fact]
         public void CancelStopsTheRunWithNoResultsAndTheLutReset()
         {
+            // The results of an earlier run go too.
+            Calibrate(0, 0);
             Button cancel = FormTests.Field<Button>(form, "buttonCancel");
             Label status = FormTests.Field<Label>(form, "labelStatus");
             string clickedAt = null;

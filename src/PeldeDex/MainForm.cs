@@ -671,6 +671,12 @@ namespace PeldeDex {
                 {
                     // The device LUT is left as reset and no results are shown.
                     this.calibrator.ResetLut();
+                    foreach (Series series in this.chartLut.Series)
+                    {
+                        series.Points.Clear();
+                    }
+                    this.chartLut.Invalidate();
+                    this.dataGridView1.Rows.Clear();
                 }
                 else
                 {

@@ -694,7 +694,7 @@ namespace PeldeDex {
             {
                 if (colorimeter != null)
                 {
-                    colorimeter.Close();
+                    // Dispose closes the colorimeter.
                     colorimeter.Dispose();
                 }
                 this.calibrator.Disconnect();

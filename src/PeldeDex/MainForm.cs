@@ -626,7 +626,7 @@ namespace PeldeDex {
             bool matched = this.brightnessComboBox.SelectedIndex == 1;
             string statusBefore = this.labelStatus.Text;
             Reading[] readings = new Reading[20];
-            byte[][] lut = new byte[3][];
+            byte[][] lut = null;
             DeviceBase colorimeter = null;
             double luminance = 0;
             bool finished = false;
@@ -773,7 +773,7 @@ namespace PeldeDex {
             {
                 response[k] = (readings[3 + k].CoordinateY - black.CoordinateY) / (readings[13].CoordinateY - black.CoordinateY);
             }
-            double[] amounts = Solve(primaries, new double[] { white[0] / white[1], 1, (1 - white[0] - white[1]) / white[1] });
+            double[] amounts = Solve(primaries, WhiteXyz(white, 1));
             luminance = WhiteLuminance(1 / Math.Max(amounts[0], Math.Max(amounts[1], amounts[2])), matched);
             byte[][] lut = new byte[3][];
             for (int channel = 0; channel < 3; channel++)
@@ -781,6 +781,14 @@ namespace PeldeDex {
                 lut[channel] = BuildLut(response, amounts[channel] * luminance);
             }
             return lut;
+        }
+
+        /// <summary>
+        /// XYZ of the target white chromaticity at the luminance.
+        /// </summary>
+        private static double[] WhiteXyz(double[] white, double luminance)
+        {
+            return new double[] { luminance * white[0] / white[1], luminance, luminance * (1 - white[0] - white[1]) / white[1] };
         }
 
         /// <summary>
@@ -867,7 +875,7 @@ namespace PeldeDex {
                 }
             }
             this.chartLut.Invalidate();
-            double[] whiteXyz = { luminance * white[0] / white[1], luminance, luminance * (1 - white[0] - white[1]) / white[1] };
+            double[] whiteXyz = WhiteXyz(white, luminance);
             this.dataGridView1.Rows.Clear();
             for (int n = 0; n < GreyPercent.Length; n++)
             {

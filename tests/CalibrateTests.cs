@@ -191,9 +191,8 @@ namespace GaldavioCalibrator.Tests
         [Fact]
         public void TheLutInvertsTheGreyResponseToGamma22()
         {
-            // Eleven grey readings leave the spline coarse only near black.
             byte[] lut = Call<byte[]>("BuildLut", Response(2.4), 1.0);
-            for (int i = 96; i < 256; i += 16)
+            for (int i = 0; i < 256; i++)
             {
                 double expected = 255 * Math.Pow(Math.Pow(i / 255.0, 2.2), 1 / 2.4);
                 Assert.True(Math.Abs(lut[i] - expected) < 1.5, i + ": " + lut[i] + " for " + expected);

@@ -801,9 +801,10 @@ namespace PeldeDex {
         }
 
         /// <summary>
-        /// One channel's LUT: the drive level whose normalised response, response[k] at level
-        /// k/10, is amount * (i/255)^2.2, through a cubic spline of the inverse response; rounded
-        /// and clamped to 0..255.
+        /// One channel's LUT: the drive level whose normalised response is amount * (i/255)^2.2,
+        /// through a cubic spline of the drive levels the greys were sent at against
+        /// response^(1/2.2), where the inverse is nearly straight, evaluated at
+        /// amount^(1/2.2) * i/255; rounded and clamped to 0..255.
         /// </summary>
         private static unsafe byte[] BuildLut(double[] response, double amount)
         {
@@ -816,9 +817,9 @@ namespace PeldeDex {
             int index = 0;
             for (int k = 0; k <= 10; k++)
             {
-                levels[k] = 25.5 * k;
+                levels[k] = Math.Round(25.5 * k, MidpointRounding.AwayFromZero);
             }
-            fixed (double* f = response)
+            fixed (double* f = Array.ConvertAll(response, r => Math.Pow(r, 1 / 2.2)))
             {
                 Module1.BuildCubicSpline(11, 0, 0, 0, 0, f, levels, slope, square, cube, &error);
                 if (error != 0)
@@ -827,7 +828,7 @@ namespace PeldeDex {
                 }
                 for (int i = 0; i < 256; i++)
                 {
-                    double level = Module1.EvaluateSpline(11, amount * Math.Pow(i / 255.0, 2.2), f, levels, slope, square, cube, &index);
+                    double level = Module1.EvaluateSpline(11, Math.Pow(amount, 1 / 2.2) * i / 255, f, levels, slope, square, cube, &index);
                     lut[i] = (byte)Math.Max(0, Math.Min(255, Math.Round(level, MidpointRounding.AwayFromZero)));
                 }
             }

@@ -1197,7 +1197,7 @@ unsafe internal partial class Module1
                         }
                         catch (OutOfMemoryException)
                         {
-                            IntPtr intPtr2 = Marshal.ReAllocHGlobal(new IntPtr(ptr3), new IntPtr((int)(*@as * 4 + 8)));
+                            IntPtr intPtr2 = Marshal.ReAllocHGlobal(new IntPtr(ptr3), new IntPtr((int)(*@as * 4 + 16)));
                             ptr = (delegate*<void>*)((byte*)ptr + ((byte*)intPtr2.ToPointer() - (byte*)ptr3));
                             ptr3 = (delegate*<void>*)intPtr2.ToPointer();
                             *@as = *@as + 4;

@@ -953,6 +953,7 @@ namespace PeldeDex {
             {
                 aboutForm = new AboutForm();
                 aboutForm.ShowDialog();
+                aboutForm.Dispose();
             }
         }
     }

@@ -19,161 +19,160 @@ using System.Windows.Forms;
 
 unsafe internal partial class Module1
 {
-    internal unsafe static int BuildCubicSpline(int m, int @as, int by, double @do, double @if, double* @in, double* @is, double* on, double* @or, double* @add, int* @and)
+    internal unsafe static int BuildCubicSpline(int count, int clampStart, int clampEnd, double startSlope, double endSlope, double* x, double* y, double* slope, double* square, double* cube, int* error)
     {
-        int num = m - 1;
-        *@and = 0;
-        if (m < 2)
+        int last = count - 1;
+        *error = 0;
+        if (count < 2)
         {
-            *@and = 1;
+            *error = 1;
         }
         else
         {
             // Every abscissa must be strictly greater than the one before it. An equal pair would
             // give a zero interval width and a division by zero further down.
-            int num2 = 1;
-            for (int i = 1; i < m; i++)
+            int increasing = 1;
+            for (int i = 1; i < count; i++)
             {
-                if (@in[i] <= @in[i - 1])
+                if (x[i] <= x[i - 1])
                 {
-                    num2 = 0;
+                    increasing = 0;
                 }
             }
-            if (num2 == 0)
+            if (increasing == 0)
             {
-                *@and = 2;
+                *error = 2;
             }
-            else if (m >= 3)
+            else if (count >= 3)
             {
                 // For three or more points the second-derivative terms come from a tridiagonal
-                // system. @add holds the interval widths and off-diagonals, on holds the diagonal,
-                // and @or holds the right-hand side, first as divided differences and then as
-                // their differences.
-                @add[0] = @in[1] - @in[0];
-                @or[1] = (@is[1] - @is[0]) / @add[0];
-                for (int i = 1; i < num; i++)
+                // system. cube holds the interval widths and off-diagonals, slope holds the
+                // diagonal, and square holds the right-hand side, first as divided differences and
+                // then as their differences.
+                cube[0] = x[1] - x[0];
+                square[1] = (y[1] - y[0]) / cube[0];
+                for (int i = 1; i < last; i++)
                 {
-                    @add[i] = @in[i + 1] - @in[i];
-                    on[i] = 2 * (@add[i - 1] + @add[i]);
-                    @or[i + 1] = (@is[i + 1] - @is[i]) / @add[i];
-                    @or[i] = @or[i + 1] - @or[i];
+                    cube[i] = x[i + 1] - x[i];
+                    slope[i] = 2 * (cube[i - 1] + cube[i]);
+                    square[i + 1] = (y[i + 1] - y[i]) / cube[i];
+                    square[i] = square[i + 1] - square[i];
                 }
-                on[0] = -@add[0];
-                on[num] = -@add[m - 2];
-                @or[0] = 0;
-                @or[num] = 0;
+                slope[0] = -cube[0];
+                slope[last] = -cube[count - 2];
+                square[0] = 0;
+                square[last] = 0;
                 // With exactly three points there are too few differences to match a third
                 // difference at each end, so the end right-hand sides stay 0.
-                if (m != 3)
+                if (count != 3)
                 {
                     // For four or more points, each end is matched to the third divided difference
-                    // of the four nearest points. Indices 0..3 and m-4..m-1 must therefore exist,
-                    // which m >= 4 ensures.
-                    @or[0] = @or[2] / (@in[3] - @in[1]) - @or[1] / (@in[2] - @in[0]);
-                    @or[num] = @or[m - 2] / (@in[num] - @in[m - 3]) - @or[m - 3] / (@in[m - 2] - @in[m - 4]);
-                    @or[0] = @or[0] * @add[0] * @add[0] / (@in[3] - @in[0]);
-                    @or[num] = -@or[num] * @add[m - 2] * @add[m - 2] / (@in[num] - @in[m - 4]);
+                    // of the four nearest points. Indices 0..3 and count-4..count-1 must therefore
+                    // exist, which count >= 4 ensures.
+                    square[0] = square[2] / (x[3] - x[1]) - square[1] / (x[2] - x[0]);
+                    square[last] = square[count - 2] / (x[last] - x[count - 3]) - square[count - 3] / (x[count - 2] - x[count - 4]);
+                    square[0] = square[0] * cube[0] * cube[0] / (x[3] - x[0]);
+                    square[last] = -square[last] * cube[count - 2] * cube[count - 2] / (x[last] - x[count - 4]);
                 }
-                // When @as is 1, the first end row is replaced so that the slope at @in[0] equals
-                // @do.
-                if (@as == 1)
+                // When clampStart is 1, the first end row is replaced so that the slope at x[0]
+                // equals startSlope.
+                if (clampStart == 1)
                 {
-                    on[0] = 2 * (@in[1] - @in[0]);
-                    @or[0] = (@is[1] - @is[0]) / (@in[1] - @in[0]) - @do;
+                    slope[0] = 2 * (x[1] - x[0]);
+                    square[0] = (y[1] - y[0]) / (x[1] - x[0]) - startSlope;
                 }
-                // When by is 1, the last end row is replaced so that the slope at the last point
-                // equals @if.
-                if (by == 1)
+                // When clampEnd is 1, the last end row is replaced so that the slope at the last
+                // point equals endSlope.
+                if (clampEnd == 1)
                 {
-                    on[num] = 2 * (@in[num] - @in[m - 2]);
-                    @or[num] = @if - (@is[num] - @is[m - 2]) / (@in[num] - @in[m - 2]);
+                    slope[last] = 2 * (x[last] - x[count - 2]);
+                    square[last] = endSlope - (y[last] - y[count - 2]) / (x[last] - x[count - 2]);
                 }
-                // Forward elimination of the tridiagonal system. It needs every pivot on[i-1] to
-                // be nonzero, which holds for increasing abscissae.
-                for (int i = 1; i < m; i++)
+                // Forward elimination of the tridiagonal system. It needs every pivot slope[i-1]
+                // to be nonzero, which holds for increasing abscissae.
+                for (int i = 1; i < count; i++)
                 {
-                    double num3 = @add[i - 1] / on[i - 1];
-                    on[i] = on[i] - num3 * @add[i - 1];
-                    @or[i] = @or[i] - num3 * @or[i - 1];
+                    double factor = cube[i - 1] / slope[i - 1];
+                    slope[i] = slope[i] - factor * cube[i - 1];
+                    square[i] = square[i] - factor * square[i - 1];
                 }
-                @or[num] = @or[num] / on[num];
-                // Back substitution from the last row upward. After this loop @or holds the solved
-                // second-derivative terms.
-                for (int j = 0; j < num; j++)
+                square[last] = square[last] / slope[last];
+                // Back substitution from the last row upward. After this loop square holds the
+                // solved second-derivative terms.
+                for (int j = 0; j < last; j++)
                 {
-                    int i = m - j - 2;
-                    @or[i] = (@or[i] - @add[i] * @or[i + 1]) / on[i];
+                    int i = count - j - 2;
+                    square[i] = (square[i] - cube[i] * square[i + 1]) / slope[i];
                 }
-                on[num] = (@is[num] - @is[m - 2]) / @add[m - 2] + @add[m - 2] * (@or[m - 2] + 2 * @or[num]);
-                // The unknowns are turned into polynomial coefficients in place. on becomes the
-                // slope, @add becomes the cubic term, and @or is multiplied by 3 to become the
-                // quadratic term.
-                for (int i = 0; i < num; i++)
+                slope[last] = (y[last] - y[count - 2]) / cube[count - 2] + cube[count - 2] * (square[count - 2] + 2 * square[last]);
+                // The unknowns are turned into polynomial coefficients in place: slope then holds
+                // the linear term, cube the cubic term, and square, multiplied by 3, the quadratic
+                // term.
+                for (int i = 0; i < last; i++)
                 {
-                    on[i] = (@is[i + 1] - @is[i]) / @add[i] - @add[i] * (@or[i + 1] + 2 * @or[i]);
-                    @add[i] = (@or[i + 1] - @or[i]) / @add[i];
-                    @or[i] = 3 * @or[i];
+                    slope[i] = (y[i + 1] - y[i]) / cube[i] - cube[i] * (square[i + 1] + 2 * square[i]);
+                    cube[i] = (square[i + 1] - square[i]) / cube[i];
+                    square[i] = 3 * square[i];
                 }
-                @or[num] = 3 * @or[num];
-                // The last slot copies the final interval width so that index m-1 has a full
+                square[last] = 3 * square[last];
+                // The last slot copies the final interval width so that index last has a full
                 // coefficient set. EvaluateSpline can land on that index when x is past the last
                 // point.
-                @add[num] = @add[m - 2];
+                cube[last] = cube[count - 2];
             }
             else
             {
                 // With only two points the spline is the straight line between them. Both slots
                 // hold the same slope and zero curvature.
-                on[0] = (@is[1] - @is[0]) / (@in[1] - @in[0]);
-                @or[0] = 0;
-                @add[0] = 0;
-                on[1] = on[0];
-                @or[1] = 0;
-                @add[1] = 0;
+                slope[0] = (y[1] - y[0]) / (x[1] - x[0]);
+                square[0] = 0;
+                cube[0] = 0;
+                slope[1] = slope[0];
+                square[1] = 0;
+                cube[1] = 0;
             }
         }
         return 0;
     }
 
-    internal unsafe static double EvaluateSpline(int m, double @as, double* by, double* @do, double* @if, double* @in, double* @is, int* on)
+    internal unsafe static double EvaluateSpline(int count, double value, double* x, double* y, double* slope, double* square, double* cube, int* index)
     {
-        int num = *on;
-        // A stale or out-of-range cached index is reset to 0 before it is used to index by[num +
-        // 1].
-        if (num >= m - 1)
+        int low = *index;
+        // A stale or out-of-range cached index is reset to 0 before it is used to index
+        // x[low + 1].
+        if (low >= count - 1)
         {
-            num = 0;
+            low = 0;
         }
-        if (num < 0)
+        if (low < 0)
         {
-            num = 0;
+            low = 0;
         }
-        // The cached interval is used only if it still brackets @as. Otherwise a binary search
-        // finds the largest i with by[i] <= @as, falling back to 0 when @as lies below by[0].
-        if (by[num] > @as || by[num + 1] < @as)
+        // The cached interval is used only if it still brackets value. Otherwise a binary search
+        // finds the largest i with x[i] <= value, falling back to 0 when value lies below x[0].
+        if (x[low] > value || x[low + 1] < value)
         {
-            num = 0;
-            int i = m;
+            low = 0;
+            int high = count;
             do
             {
-                int num2 = (num + i) / 2;
-                if (@as < by[num2])
+                int middle = (low + high) / 2;
+                if (value < x[middle])
                 {
-                    i = num2;
+                    high = middle;
                 }
-                if (@as >= by[num2])
+                if (value >= x[middle])
                 {
-                    num = num2;
+                    low = middle;
                 }
             }
-            while (i > num + 1);
+            while (high > low + 1);
         }
-        *on = num;
-        // Horner form of the cubic in t = @as - by[num]. Points outside the table are extrapolated
-        // from the end interval.
-        double num3 = @as - by[num];
-        num3 = @do[num] + num3 * (@if[num] + num3 * (@in[num] + num3 * @is[num]));
-        return num3;
+        *index = low;
+        // Horner form of the cubic in dx = value - x[low]. Points outside the table are
+        // extrapolated from the end interval.
+        double dx = value - x[low];
+        return y[low] + dx * (slope[low] + dx * (square[low] + dx * cube[low]));
     }
 
     internal static void ResetRm()

@@ -748,7 +748,7 @@ unsafe internal partial class Module1
         throw new ModuleLoadException(m, @as);
     }
 
-    internal static void RemoveUnloadHandler(EventHandler m)
+    internal static void AddUnloadHandler(EventHandler m)
     {
         AppDomainEvents.akn.ako(m);
     }
@@ -795,7 +795,7 @@ unsafe internal partial class Module1
         // The handle's message is replaced before each stage, so a load failure reports the stage
         // that was running.
         SetHandleTarget((HandleHolder*)m, "The C++ module failed to load during registration for the unload events.\n");
-        RemoveUnloadHandler(new EventHandler(OnDomainUnload));
+        AddUnloadHandler(new EventHandler(OnDomainUnload));
     }
 
     [DebuggerStepThrough]

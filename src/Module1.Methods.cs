@@ -740,7 +740,7 @@ unsafe internal partial class Module1
 
     internal static void ThrowNestedException(Exception m, Exception @as)
     {
-        throw new NestedLoadException("A nested exception occurred after the primary exception that caused the C++ module to fail to load.\n", m, @as);
+        throw new NestedLoadException(ModuleLoadException.NativeLoadFailureNote, m, @as);
     }
 
     internal static void ThrowLoadException(string m, Exception @as)

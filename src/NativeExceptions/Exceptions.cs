@@ -96,7 +96,7 @@ namespace NativeExceptions
                 nestedPart = string.Empty;
             }
             args[3] = nestedPart;
-            return string.Format("\n{0}: {1}\n--- Start of primary exception ---\n{2}\n--- End of primary exception ---\n\n--- Start of nested exception ---\n{3}\n--- End of nested exception ---\n", args);
+            return string.Format(ExceptionFormat, args);
         }
 
         private const string ExceptionFormat = "\n{0}: {1}\n--- Start of primary exception ---\n{2}\n--- End of primary exception ---\n\n--- Start of nested exception ---\n{3}\n--- End of nested exception ---\n";

@@ -16,7 +16,7 @@ namespace PeldeDex {
     {
         private string deviceName;
 
-        private ValueType cancelRequested;
+        private bool cancelRequested;
 
         private bool chartShown;
 
@@ -642,7 +642,7 @@ namespace PeldeDex {
                 {
                     reader.SetEnabled(true);
                     reader.SetDelay(200);
-                    for (int step = 0; step < 20 && !(bool)this.cancelRequested; step++)
+                    for (int step = 0; step < 20 && !this.cancelRequested; step++)
                     {
                         // Readings 1-3: red, green, blue; 4-14: greys at k/10, k = 0..10; then,
                         // once the LUT is sent, 15-20: greys at 100, 80, 60, 40, 20 and 10 %.
@@ -667,7 +667,7 @@ namespace PeldeDex {
                         }
                     }
                 }
-                if ((bool)this.cancelRequested)
+                if (this.cancelRequested)
                 {
                     // The device LUT is left as reset and no results are shown.
                     this.calibrator.ResetLut();

@@ -121,11 +121,7 @@ namespace PeldeDex {
             this.calibrator.Disconnect();
             if (this.components != null)
             {
-                IDisposable disposable = this.components;
-                if (disposable != null)
-                {
-                    disposable.Dispose();
-                }
+                this.components.Dispose();
             }
         }
 
@@ -135,7 +131,7 @@ namespace PeldeDex {
         /// </summary>
         private void InitializeComponent()
         {
-            ChartArea chartArea1 = null;
+            ChartArea chartArea1;
             DataGridViewCellStyle rowHeadersStyle;
             DataGridViewCellStyle dEColumnStyle;
             DataGridViewCellStyle columnHeadersStyle;
@@ -147,19 +143,8 @@ namespace PeldeDex {
             Title lutTitle;
             object[] colourTempItems;
             object[] brightnessItems;
-            Legend legend1 = null;
-            redSeries = null;
-            greenSeries = null;
-            blueSeries = null;
-            lutTitle = null;
-            columnHeadersStyle = null;
-            defaultCellStyle = null;
-            rowHeadersStyle = null;
-            colorTempColumnStyle = null;
-            dEColumnStyle = null;
-            ComponentResourceManager resources = null;
-            brightnessItems = null;
-            colourTempItems = null;
+            Legend legend1;
+            ComponentResourceManager resources;
             this.components = new Container();
             chartArea1 = new ChartArea();
             legend1 = new Legend();
@@ -943,7 +928,6 @@ namespace PeldeDex {
 
         protected override void WndProc(ref Message m)
         {
-            Form aboutForm = null;
             // Base handling runs first, so the system command has been processed before the About
             // dialog opens.
             base.WndProc(ref m);
@@ -951,7 +935,7 @@ namespace PeldeDex {
             // other system command passes through untouched.
             if ((m.Msg == 0x112) && (((int) m.WParam) == 1))
             {
-                aboutForm = new AboutForm();
+                Form aboutForm = new AboutForm();
                 aboutForm.ShowDialog();
                 aboutForm.Dispose();
             }

@@ -272,32 +272,27 @@ unsafe internal partial class Module1
 
     internal unsafe static sbyte* AllocateEmptyBuffer(NativeBufferSource m)
     {
-        sbyte* result = null;
-        return result;
+        return null;
     }
 
     internal unsafe static int ReadTableWithMode(sbyte* m, Measurement* @as, int by, int @do)
     {
-        int result = 0;
-        return result;
+        return 0;
     }
 
     internal unsafe static int WriteTableWithMode(Measurement* m, sbyte* @as, int* by, int @do, int @if, int @in)
     {
-        int result = 0;
-        return result;
+        return 0;
     }
 
     internal unsafe static int ReadTable(sbyte* m, Measurement* @as)
     {
-        int num = ReadTableWithMode(m, @as, 1, 0);
-        return num;
+        return ReadTableWithMode(m, @as, 1, 0);
     }
 
     internal unsafe static int ReadTableStrict(sbyte* m, Measurement* @as)
     {
-        int num = ReadTableWithMode(m, @as, 3, 1);
-        return num;
+        return ReadTableWithMode(m, @as, 3, 1);
     }
 
     /// <summary>
@@ -509,15 +504,14 @@ unsafe internal partial class Module1
     [STAThread]
     internal static int Main(string[] m)
     {
-        Mutex mutex2 = null;
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
         // A named system mutex allows only one running instance. The wait of up to 100 ms lets a
         // closing instance release it first.
-        mutex2 = new Mutex(false, "0391699F-CBFB-494C-9DE9-362C80F47CE1");
+        Mutex mutex = new Mutex(false, "0391699F-CBFB-494C-9DE9-362C80F47CE1");
         // When the mutex is not obtained, the user sees a message and the process still exits with
         // 0.
-        if (!mutex2.WaitOne(100, true))
+        if (!mutex.WaitOne(100, true))
         {
             MessageBox.Show("An instance of the Galdavio Calibrator is already running", "Galdavio Calibrator", MessageBoxButtons.OK, MessageBoxIcon.Hand);
         }
@@ -526,7 +520,7 @@ unsafe internal partial class Module1
             Application.Run(new MainForm());
             // The mutex is released only after the main window's message loop ends, so a second
             // launch is refused for as long as the window is open.
-            mutex2.ReleaseMutex();
+            mutex.ReleaseMutex();
         }
         return 0;
     }
@@ -576,16 +570,14 @@ unsafe internal partial class Module1
         Slot136 = Slot137;
     }
 
-    internal static double ComputeRangeValue(long m, long @as)
+    internal static double difftime(long end, long start)
     {
-        double result = _difftime64(m, @as);
-        return result;
+        return _difftime64(end, start);
     }
 
-    internal unsafe static long ReadLongValue(long* m)
+    internal unsafe static long time(long* timer)
     {
-        long result = _time64(m);
-        return result;
+        return _time64(timer);
     }
 
     internal static void ResetTo()

@@ -6,8 +6,8 @@ namespace Devices
 {
     public class HandleDevice : DeviceBase
     {
-        private unsafe void* pOpenDispCalibator = null;
-        private bool fOpenMappcDevice = false;
+        private unsafe void* pDevice = null;
+        private bool fOpenDevice = false;
 
         // ************************************************************************
         // Procedure: HandleDevice
@@ -19,7 +19,7 @@ namespace Devices
             bool f = false;
             try
             {
-                fOpenMappcDevice = false;
+                fOpenDevice = false;
                 f = true;
             }
             finally
@@ -69,8 +69,8 @@ namespace Devices
                 Module1.i1d3Destroy();
                 throw new DeviceError(string.Format("The i1Display 3 colorimeter could not be opened (error {0:d}).\nIs it correctly connected?", (int)result));
             }
-            pOpenDispCalibator = handle;
-            fOpenMappcDevice = true;
+            pDevice = handle;
+            fOpenDevice = true;
         }
 
         // ************************************************************************
@@ -84,7 +84,7 @@ namespace Devices
         public override unsafe void ReadInto(Reading displayColor)
         {
             DeviceData data;
-            DeviceResult result = Module1.I1d3MeasureXyz(pOpenDispCalibator, &data);
+            DeviceResult result = Module1.I1d3MeasureXyz(pDevice, &data);
             if (result != DeviceResult.Success)
             {
                 throw new DeviceError(string.Format("The i1Display 3 colorimeter could not take a reading (error {0:d}).\nIs it correctly connected?", (int)result));
@@ -98,14 +98,14 @@ namespace Devices
         {
             // The flag guard makes repeated Close calls, including the one from Dispose, a no-op
             // after the first.
-            if (fOpenMappcDevice)
+            if (fOpenDevice)
             {
                 // The device handle is closed before the library is destroyed.
-                Module1.i1d3DeviceClose(pOpenDispCalibator);
+                Module1.i1d3DeviceClose(pDevice);
                 Module1.i1d3Destroy();
                 // The flag is cleared only after both native calls return, so if either throws, a
                 // later Close tries again.
-                fOpenMappcDevice = false;
+                fOpenDevice = false;
             }
         }
 

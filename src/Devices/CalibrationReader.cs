@@ -39,7 +39,7 @@ namespace Devices
         //          it with the colorimeter, negative values counting as 0.
         // Inputs: label The status label.
         //         galdavio The connected Galdavio device.
-        //         spyder The open colorimeter.
+        //         colorimeter The open colorimeter.
         //         red, green, blue The patch.
         //         reading The reading to fill.
         //         checkLight True to confirm that light reaches the sensor.
@@ -47,7 +47,7 @@ namespace Devices
         // Exceptions: DeviceError when no light reaches the sensor.
         // ************************************************************************
 
-        public void ReadStep(Label label, SerialCalibrator galdavio, DeviceBase spyder, byte red, byte green, byte blue, Reading reading, [MarshalAs(UnmanagedType.U1)] bool checkLight)
+        public void ReadStep(Label label, SerialCalibrator galdavio, DeviceBase colorimeter, byte red, byte green, byte blue, Reading reading, [MarshalAs(UnmanagedType.U1)] bool checkLight)
         {
             ReportStep(label);
             galdavio.ShowPatch(red, green, blue);
@@ -55,12 +55,12 @@ namespace Devices
             {
                 Module1.Sleep((uint)delay);
             }
-            spyder.ReadInto(reading);
+            colorimeter.ReadInto(reading);
             reading.CoordinateX = ClampToZero(reading.CoordinateX);
             reading.CoordinateY = ClampToZero(reading.CoordinateY);
             reading.CoordinateZ = ClampToZero(reading.CoordinateZ);
             // 0.5 cd/m2 or less from a full primary means that no light reaches the sensor.
-            if (checkLight && IsBelowThreshold(reading.CoordinateY, 0.5, spyder))
+            if (checkLight && IsBelowThreshold(reading.CoordinateY, 0.5, colorimeter))
             {
                 throw new DeviceError("No light from the display reaches the colorimeter.\nPlease place it on the screen and try again");
             }
@@ -73,7 +73,7 @@ namespace Devices
         // ************************************************************************
 
         [return: MarshalAs(UnmanagedType.U1)]
-        private bool IsBelowThreshold(double value, double threshold, DeviceBase spyder)
+        private bool IsBelowThreshold(double value, double threshold, DeviceBase colorimeter)
         {
             uint sample;
             uint hits = 0;
@@ -85,7 +85,7 @@ namespace Devices
             {
                 for (sample = 0; sample < 10; sample++)
                 {
-                    spyder.ReadInto(reading);
+                    colorimeter.ReadInto(reading);
                     // One Reading object is reused for all ten samples, and negative Y values
                     // count as 0.
                     value = ClampToZero(reading.CoordinateY);

@@ -70,12 +70,7 @@ namespace Ui
             // components stays null until a designer adds a component, so this check is needed.
             if (components != null)
             {
-                IDisposable tmp = (IDisposable)this.components;
-
-                if (tmp != null)
-                {
-                    tmp.Dispose();
-                }
+                this.components.Dispose();
             }
         }
 

@@ -12,14 +12,14 @@ namespace Devices
         // ************************************************************************
         // Function: DeviceError
         // Purpose: Constructor which takes the exception message.
-        // Inputs: i_rhs: The message for the constructed exception.
+        // Inputs: i_message: The message for the constructed exception.
         // Outputs: None
         // ************************************************************************
 
-        public DeviceError(string i_rhs) : base(i_rhs)
+        public DeviceError(string i_message) : base(i_message)
         {
             // The message is also kept in a field so that GetMessage can return it.
-            message = i_rhs;
+            message = i_message;
         }
 
         /// <summary>
